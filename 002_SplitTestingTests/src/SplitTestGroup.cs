@@ -1,0 +1,9 @@
+namespace SplitTesting {
+	public class SplitTestGroup {
+		public SplitTestGroup(string name) {
+			Name = name;
+		}
+
+		public string Name { get; }
+	}
+}
