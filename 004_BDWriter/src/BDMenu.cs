@@ -583,7 +583,7 @@ namespace BDWriter
 
                 }
 
-                m_error = PostProcessMTS(m_s_tempFilename, menuCodecV, (UInt32)(m_i_menuDuration / 1000000));
+                m_error = PostProcessMTS(m_s_tempFilename, menuCodecV, m_i_menuDuration);
 
                 // Reaching this point after a cancel or an error ends the menu with progress -1.
                 // SaveInternal then sees m_error or the cleared flag.
