@@ -154,6 +154,34 @@ public class BDMenuTests : IDisposable
     }
 
     [Fact]
+    public void FailedStepEndsTheRunWithItsError()
+    {
+        // A folder named like the menu background keeps it from being written.
+        BDMenu menu = Menu(1);
+        Directory.CreateDirectory(Path.Combine(folder, "temp", "bg.jpg"));
+        menu.Save(BDMenuType.BD_MENU_TEXT);
+        WaitForEnd(menu);
+        Assert.Equal(BDState.FM_ERROR, menu.getError());
+
+        // A file named like the stream folder fails the remux; the structure files written after it
+        // don't hide that.
+        Directory.Delete(folder, true);
+        menu = Menu(1);
+        Directory.CreateDirectory(Out("BDMV"));
+        File.WriteAllText(Out("BDMV/STREAM"), "");
+        menu.Save(BDMenuType.BD_MENU_TEXT);
+        WaitForEnd(menu);
+        Assert.Equal(BDState.CAN_NOT_REMUX_FILE, menu.getError());
+
+        // A title of no length leaves no time to scale the progress by.
+        Directory.Delete(folder, true);
+        menu = Menu(0);
+        menu.Save(BDMenuType.BD_MENU_TEXT);
+        WaitForEnd(menu);
+        Assert.Equal(BDState.UNKNOWN_ERROR, menu.getError());
+    }
+
+    [Fact]
     public void RemuxTakesOnlyTransportStreamPackets()
     {
         Directory.CreateDirectory(folder);

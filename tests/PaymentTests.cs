@@ -72,6 +72,7 @@ public class PaymentTests : IDisposable
     {
         Assert.Equal(CardIssuingNetwork.Visa, CardIssuingNetworkParser.Parse("4242424242424242"));
         Assert.Equal(CardIssuingNetwork.Mastercard, CardIssuingNetworkParser.Parse("5555555555554444"));
+        Assert.Equal(CardIssuingNetwork.Mastercard, CardIssuingNetworkParser.Parse("5425233430109903"));
         Assert.Equal(CardIssuingNetwork.AmericanExpress, CardIssuingNetworkParser.Parse("370000000000002"));
         Assert.Equal(CardIssuingNetwork.Default, CardIssuingNetworkParser.Parse("6011000000000004"));
     }

@@ -299,6 +299,12 @@ namespace BDWriter
 
         public BDState Save(BDMenuType MenuType)
         {
+            // An earlier run, a cancelled one too, is waited for, so two workers never share the
+            // converter and the flags.
+            if (worker != null)
+            {
+                worker.Join();
+            }
             m_i_progress = -1;
 
             // The disc title, output folder and temp folder must all be set before anything is
@@ -326,8 +332,8 @@ namespace BDWriter
 
             m_error = BDState.FM_OK;
 
-            // The conversion runs on its own thread. Save returns at once, and callers poll
-            // GetProgress, which reads -1 when work stops, and getError.
+            // The conversion runs on its own thread. Save returns without waiting for it, and
+            // callers poll GetProgress, which reads -1 when work stops, and getError.
             worker = new Thread(() => SaveInternal(MenuType));
             worker.Name = "BD-Writer";
             worker.Start();
@@ -561,6 +567,7 @@ namespace BDWriter
                 }
                 else
                 {
+                    m_error = BDState.FM_ERROR;
                     m_i_threadIsRunning = 0;
                 }
 
@@ -583,7 +590,11 @@ namespace BDWriter
 
                 }
 
-                m_error = PostProcessMTS(m_s_tempFilename, menuCodecV, m_i_menuDuration);
+                BDState remuxStatus = PostProcessMTS(m_s_tempFilename, menuCodecV, m_i_menuDuration);
+                if (m_error == BDState.FM_OK)
+                {
+                    m_error = remuxStatus;
+                }
 
                 // Reaching this point after a cancel or an error ends the menu with progress -1.
                 // SaveInternal then sees m_error or the cleared flag.
@@ -632,6 +643,7 @@ namespace BDWriter
             }
             catch
             {
+                m_i_progress = -1;
                 m_error = BDState.FM_ERROR;
                 return;
             }
@@ -711,10 +723,10 @@ namespace BDWriter
                     if (category == (int)FM_WHAT_TO_CONVERT.FM_WHAT_CONVERT_VSTREAM)
                     {
                         streamType = 0;
-                        // Only the first enabled video format across all titles is kept. Every
-                        // title's transport stream is then post-processed with that codec's time
-                        // base.
-                        if (lastCodec == null)
+                        // Each title's first enabled video format is kept, and its transport
+                        // stream is post-processed with that codec's time base. A title without
+                        // video keeps the previous title's.
+                        if (streamCount[0] == 0)
                         {
                             lastCodec = (IFormatCodecVideo)m_title.m_p_formats[j];
                         }
@@ -798,15 +810,22 @@ namespace BDWriter
                     break;
                 }
             }
-            // The structure files are written even after a break, and this replaces m_error with
-            // their result.
-            m_error = addBDStructureElements(MenuType);
+            // The structure files are written even after a break. Their result becomes m_error
+            // only when no earlier error is set.
+            BDState structureStatus = addBDStructureElements(MenuType);
+            if (m_error == BDState.FM_OK)
+            {
+                m_error = structureStatus;
+            }
             // Progress -1 together with a cleared running flag tells pollers that the worker has
             // finished.
             m_i_progress = -1;
             m_i_threadIsRunning = 0;
          } catch(Exception e) {        
              Console.WriteLine("Error!!!!");
+             m_error = BDState.UNKNOWN_ERROR;
+             m_i_progress = -1;
+             m_i_threadIsRunning = 0;
          }          
         }
 
