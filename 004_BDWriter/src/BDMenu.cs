@@ -81,24 +81,24 @@ namespace BDWriter
         // Interfaces and instances
         //
 
-        private IDeleteInterval pInterval       = (DeleteInterval)new FMMediaSourceLib.DeleteInterval();
-        private IVideoConverter pConverter      = (VideoConverter)new FMVideoConverterLib.VideoConverter();
-        private IMediaSourceMultiview pMultiView = (MediaSourceMultiview)new FMMediaSourceLib.MediaSourceMultiview();
+        private IDeleteInterval pInterval       = new FMMediaSourceLib.DeleteInterval();
+        private IVideoConverter pConverter      = new FMVideoConverterLib.VideoConverter();
+        private IMediaSourceMultiview pMultiView = new FMMediaSourceLib.MediaSourceMultiview();
         /// <summary>
         /// There is one loop source per menu slot, because each page shows up to six titles.
         /// </summary>
         private IMediaSourceLoop[]  pLoop = {   
-                                               (MediaSourceLoop)new FMMediaSourceLib.MediaSourceLoop(),
-                                               (MediaSourceLoop)new FMMediaSourceLib.MediaSourceLoop(),
-                                               (MediaSourceLoop)new FMMediaSourceLib.MediaSourceLoop(),
-                                               (MediaSourceLoop)new FMMediaSourceLib.MediaSourceLoop(),
-                                               (MediaSourceLoop)new FMMediaSourceLib.MediaSourceLoop(),
-                                               (MediaSourceLoop)new FMMediaSourceLib.MediaSourceLoop()
+                                               new FMMediaSourceLib.MediaSourceLoop(),
+                                               new FMMediaSourceLib.MediaSourceLoop(),
+                                               new FMMediaSourceLib.MediaSourceLoop(),
+                                               new FMMediaSourceLib.MediaSourceLoop(),
+                                               new FMMediaSourceLib.MediaSourceLoop(),
+                                               new FMMediaSourceLib.MediaSourceLoop()
                                            };
 
-        private MediaSourceImage imgSource = (MediaSourceImage)new FMMediaSourceLib.MediaSourceImage();
-        private IMediaSourceAudioSilence pAudioSilence = (IMediaSourceAudioSilence)new FMMediaSourceLib.MediaSourceAudioSilence();
-        private IMediaSourceSyncReader pJPEGwithAudio = (IMediaSourceSyncReader)new FMMediaSourceLib.MediaSourceSyncReader();
+        private MediaSourceImage imgSource = new FMMediaSourceLib.MediaSourceImage();
+        private IMediaSourceAudioSilence pAudioSilence = new FMMediaSourceLib.MediaSourceAudioSilence();
+        private IMediaSourceSyncReader pJPEGwithAudio = new FMMediaSourceLib.MediaSourceSyncReader();
 
         private FMMediaFormatsLib.IFormatCodecVideo menuCodecV;
         private FMMediaFormatsLib.IFormatCodecAudio menuCodecA;
@@ -125,7 +125,7 @@ namespace BDWriter
             // compares it with m_i_pause.
             m_i_pause = m_i_pausePrev = 0;
 
-            menuCodecV = (FormatCodecVideo)new FMMediaFormatsLib.FormatCodecVideo();
+            menuCodecV = new FMMediaFormatsLib.FormatCodecVideo();
             menuCodecV.InitBySampleAspect(1920, 1080, 1, 1);
             menuCodecV.CodecBSTR    = "libx264";
             menuCodecV.TimeBaseNum  = 1;
@@ -134,13 +134,13 @@ namespace BDWriter
             // Shift binds looser than multiply, so this is (5*1)<<20 = 5242880 bit/s.
             menuCodecV.Bitrate      = 5 * 1 << 20;
 
-            menuCodecA = (FormatCodecAudio)new FMMediaFormatsLib.FormatCodecAudio();
+            menuCodecA = new FMMediaFormatsLib.FormatCodecAudio();
             menuCodecA.CodecBSTR    = "ac3";
             menuCodecA.Bitrate      = 256000;
             menuCodecA.SampleRate   = 44100;
             menuCodecA.Channels     = 2;
 
-            formatFile = (FormatFile)new FMMediaFormatsLib.FormatFile();
+            formatFile = new FMMediaFormatsLib.FormatFile();
             formatFile.FormatBSTR = "mpegts";
             formatFile.Comment = "Dravoto Video Converter";
 
@@ -397,8 +397,7 @@ namespace BDWriter
 
         private void writeInfoFile(string[] data)
         {
-            StreamWriter objWriter = null;
-            objWriter = File.CreateText(m_s_outputPath + INFO_PATH);
+            StreamWriter objWriter = File.CreateText(m_s_outputPath + INFO_PATH);
 
             foreach (string oneLine in data)
             {
@@ -486,10 +485,10 @@ namespace BDWriter
 
                     // Positions and sizes are rounded down to even values. For example, 301
                     // becomes 300, which keeps them aligned for 4:2:0 chroma.
-                    int     xPos = (int)(MenuCoordinates.xLocation[i]) & 0xFFFE;
-                    int     yPos = (int)(MenuCoordinates.yLocation[i]) & 0xFFFE;
-                    int     vw   = (int)(MenuCoordinates.videoWidth)   & 0xFFFE;
-                    int     vh   = (int)(MenuCoordinates.videoHeight)  & 0xFFFE;
+                    int     xPos = MenuCoordinates.xLocation[i] & 0xFFFE;
+                    int     yPos = MenuCoordinates.yLocation[i] & 0xFFFE;
+                    int     vw   = MenuCoordinates.videoWidth   & 0xFFFE;
+                    int     vh   = MenuCoordinates.videoHeight  & 0xFFFE;
 
                     IMediaSourceStreams tempSource = (IMediaSourceStreams)m_a_titles[iTrueIndex].m_p_source;
 
@@ -657,7 +656,7 @@ namespace BDWriter
 
             // The image and the silent audio span the same length as each menu page plus the
             // lead-in that is cut off later.
-            this.pAudioSilence.DurationOriginal = ((MediaSourceImage)imgSource).DurationOriginal = m_i_menuDuration + m_i_startTime;
+            this.pAudioSilence.DurationOriginal = imgSource.DurationOriginal = m_i_menuDuration + m_i_startTime;
             this.pJPEGwithAudio.AddTrack((int)FM_WHAT_TO_CONVERT.FM_WHAT_CONVERT_VSTREAM, 0, this.imgSource, 0);
             this.pJPEGwithAudio.AddTrack((int)FM_WHAT_TO_CONVERT.FM_WHAT_CONVERT_ASTREAM, 0, this.pAudioSilence, 0);
             jpgSource = (MediaSource)pJPEGwithAudio;
@@ -668,8 +667,7 @@ namespace BDWriter
             // progress divides by it.
             for (int i = 0; i < m_a_titles.Count; i++)
             {
-                BDTitle m_title = m_a_titles[i];
-                m_i_videoTime += m_title.m_i_duration;
+                m_i_videoTime += m_a_titles[i].m_i_duration;
             }
 
             switch (MenuType)
