@@ -613,21 +613,21 @@ namespace BDWriter
              MediaSource jpgSource = null;
 
             string bgImageFile = m_s_tempPath + @"\bg.jpg";
-            int optCaptionType = 0;
+            int titlesPerPage = 0;
 
             if (MenuType == BDMenuType.BD_MENU_MOTION)
             {
-                optCaptionType = 6;
+                titlesPerPage = 6;
             }
             else if (MenuType == BDMenuType.BD_MENU_TEXT)
             {
-                optCaptionType = 8;
+                titlesPerPage = 8;
             }
 
             byte[] menuBackground;
             // The background image with navigation is used only when the titles do not fit on one
             // page. That is more than 6 for a motion menu and more than 8 for a text menu.
-            if (m_a_titles.Count > optCaptionType)
+            if (m_a_titles.Count > titlesPerPage)
             {
                 menuBackground = FMBDWriter.ResImages.ResourceManager.GetObject("jpg_bg") as byte[];
             }
@@ -698,7 +698,7 @@ namespace BDWriter
             
             for (int i = 0; i < m_a_titles.Count; i++)
             {
-                BDTitle m_title = m_a_titles[i];
+                BDTitle title = m_a_titles[i];
 
                 pConverter.SetFileFormat(formatFile);
                 pConverter.SetSource(m_a_titles[i].m_p_source);
@@ -708,14 +708,14 @@ namespace BDWriter
 
                 for (int j = 0; j < 144; j++)
                 {
-                    if (m_title.m_p_formats[j] == null) { continue; }
+                    if (title.m_p_formats[j] == null) { continue; }
                     
                     // Track slots 0..143 pack the category in the high nibble and the subtrack in
                     // the low nibble. For example, slot 0x21 is category 0x20, subtrack 1.
                     int    category = j & 0xF0;
                     Int32  subtrack = j & 0x0F;
 
-                    if (m_title.m_p_source.GetTrackEnabled(category, subtrack) == 0) { continue; }
+                    if (title.m_p_source.GetTrackEnabled(category, subtrack) == 0) { continue; }
 
                     int streamType;
                     if (category == (int)FM_WHAT_TO_CONVERT.FM_WHAT_CONVERT_VSTREAM)
@@ -726,7 +726,7 @@ namespace BDWriter
                         // video keeps the previous title's.
                         if (streamCount[0] == 0)
                         {
-                            lastCodec = (IFormatCodecVideo)m_title.m_p_formats[j];
+                            lastCodec = (IFormatCodecVideo)title.m_p_formats[j];
                         }
                     }
                     else if (category == (int)FM_WHAT_TO_CONVERT.FM_WHAT_CONVERT_ASTREAM)
@@ -740,7 +740,7 @@ namespace BDWriter
 
                     // Output track numbers are counted separately for video and audio, so the
                     // first enabled track of each kind is 0 whatever its slot index.
-                    pConverter.SetTrackFormat(category, streamCount[streamType], m_title.m_p_formats[j]);
+                    pConverter.SetTrackFormat(category, streamCount[streamType], title.m_p_formats[j]);
                     streamCount[streamType]++;
                 }
 
@@ -787,13 +787,13 @@ namespace BDWriter
                     // adds this title's share scaled by its duration. For example, with a 30 s
                     // menu, 20 s already done, a 40 s title at 50 and 100 s in total, this gives
                     // (100*50 + 50*40)/100 = 70. The sum is clamped to 0..100 below.
-                    progress = ((100 * (globElapsed + m_i_menuTime)) + (progress * m_title.m_i_duration)) / (m_i_menuTime + m_i_videoTime);
+                    progress = ((100 * (globElapsed + m_i_menuTime)) + (progress * title.m_i_duration)) / (m_i_menuTime + m_i_videoTime);
                     m_i_progress = Math.Max(0, Math.Min(100, (int)(progress)));
 
                     Thread.Sleep(100);
                     
                 }
-                globElapsed += m_title.m_i_duration;
+                globElapsed += title.m_i_duration;
 
                 pConverter.Close();
                 
@@ -871,16 +871,16 @@ namespace BDWriter
                 // and the menu duration in microseconds.
                 String totalData = string.Format("{0}\ntag\n{1}\ntag\n{2}\ntag\n", (int)MenuType, m_a_titles.Count.ToString(), m_s_diskTitle);
 
-                foreach (BDTitle m_title in m_a_titles)
+                foreach (BDTitle title in m_a_titles)
                 {
-                    totalData += string.Format("{0}\n", m_title.m_s_title);
+                    totalData += string.Format("{0}\n", title.m_s_title);
                 }
 
                 totalData += "tag\n";
 
-                foreach (BDTitle m_title in m_a_titles)
+                foreach (BDTitle title in m_a_titles)
                 {
-                    totalData += string.Format("{0}\n", calcTimeStructure(m_title.m_i_duration));
+                    totalData += string.Format("{0}\n", calcTimeStructure(title.m_i_duration));
                 }
 
                 totalData += "tag\n";
@@ -922,10 +922,10 @@ namespace BDWriter
             {
                 String[] disk_name = { this.DiskTitle };
 
-                List<Bitmap> image_6_menu = null;
+                List<Bitmap> diskNameImages = null;
 
                 if (!BitmapManager.createBitmap(this.OutputDirectory + Path.DirectorySeparatorChar + "BDMV" + Path.DirectorySeparatorChar + "JAR" + Path.DirectorySeparatorChar + "images",
-                                                disk_name, ref image_6_menu, Constants.ImageType.DISK_NAME, Constants.ManipulationMode.SAVE))
+                                                disk_name, ref diskNameImages, Constants.ImageType.DISK_NAME, Constants.ManipulationMode.SAVE))
                 {
                     return false;
                 }
@@ -951,27 +951,27 @@ namespace BDWriter
                     title_durations[i] = calcTimeStructure(this.m_a_titles[i].m_i_duration);
                 }
 
-                List<Bitmap> image_6_menu = null;
-                List<Bitmap> image_6_menu_duration = null;
+                List<Bitmap> captionImages = null;
+                List<Bitmap> durationImages = null;
 
                 if (!BitmapManager.createBitmap(this.OutputDirectory + Path.DirectorySeparatorChar + "BDMV" + Path.DirectorySeparatorChar + "JAR" + Path.DirectorySeparatorChar + "images",
-                                                title_names, ref image_6_menu, Constants.ImageType.TITLE_MENU, Constants.ManipulationMode.GET))
+                                                title_names, ref captionImages, Constants.ImageType.TITLE_MENU, Constants.ManipulationMode.GET))
                 {
                     return false;
                 }
 
                 if (!BitmapManager.createBitmap(this.OutputDirectory + Path.DirectorySeparatorChar + "BDMV" + Path.DirectorySeparatorChar + "JAR" + Path.DirectorySeparatorChar + "images",
-                                                title_durations, ref image_6_menu_duration, Constants.ImageType.DURATION, Constants.ManipulationMode.GET))
+                                                title_durations, ref durationImages, Constants.ImageType.DURATION, Constants.ManipulationMode.GET))
                 {
                     return false;
                 }
 
                 // Both caption and duration bitmaps are required before the full menu image is
                 // composed.
-                if (image_6_menu == null || image_6_menu.Count <= 0 || image_6_menu_duration == null || image_6_menu_duration.Count <= 0) { return false; }
+                if (captionImages == null || captionImages.Count <= 0 || durationImages == null || durationImages.Count <= 0) { return false; }
 
                 if (!BitmapManager.createFullBitmap(this.OutputDirectory + Path.DirectorySeparatorChar + "BDMV" + Path.DirectorySeparatorChar + "JAR" + Path.DirectorySeparatorChar + "images",
-                                                image_6_menu, image_6_menu_duration, (this.m_a_titles.Count > 9)))
+                                                captionImages, durationImages, (this.m_a_titles.Count > 9)))
                 {
                     return false;
                 }
@@ -1015,12 +1015,12 @@ namespace BDWriter
             {
                 // The chapter period is passed as whole minutes. For example, 900000000 µs gives
                 // "15".
-                string lcap_period_str = (this.m_i_chapterPeriod / 1000000 / 60).ToString();
+                string chapterPeriodMinutes = (this.m_i_chapterPeriod / 1000000 / 60).ToString();
                 // For example, a time base of 1/25 gives 25.
                 Int32 timebase = codecFormat.TimeBaseDen / codecFormat.TimeBaseNum;
                 duration /= 1000000;
 
-                BDStructureManager bdManager = new BDStructureManager(filename, lcap_period_str, this.m_i_outputIndex, this.m_s_outputPath, timebase, (UInt32)duration);
+                BDStructureManager bdManager = new BDStructureManager(filename, chapterPeriodMinutes, this.m_i_outputIndex, this.m_s_outputPath, timebase, (UInt32)duration);
 
                 // Each post-processed stream takes the next output index, so the menu pages come
                 // before the titles.
